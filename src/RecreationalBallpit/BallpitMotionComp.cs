@@ -316,6 +316,7 @@ public class BallpitMotionComp : ThingComp
     public override void PostDraw()
     {
         base.PostDraw();
+        RecreationalBallpit.InitialiseBalls(); //A game loaded paused draws before its first tick
         Vector3 drawSize = new Vector3(MyBalls.Mote_BallBlue.graphic.drawSize.x, 1f, MyBalls.Mote_BallBlue.graphic.drawSize.y);
         for (int index = 0; index < this.maxBalls; index++)
         {
