@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using RimWorld;
 using UnityEngine;
 using Verse.AI;
 
@@ -205,7 +204,6 @@ public struct CellRect
     public int minX, minZ, width, height;
     public IntVec3 CenterCell => new IntVec3(minX + width / 2, 0, minZ + height / 2);
     public IntVec3 RandomCell => new IntVec3(Rand.Range(minX, minX + width), 0, Rand.Range(minZ, minZ + height));
-    public bool Contains(IntVec3 c) => c.x >= minX && c.x < minX + width && c.z >= minZ && c.z < minZ + height;
 }
 
 public struct TargetInfo
