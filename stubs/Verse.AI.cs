@@ -131,7 +131,7 @@ public abstract class JobDriver
 
     void ReadyForNextToil()
     {
-        toils.ElementAtOrDefault(curToilIndex)?.finishActions.ForEach(a => a());
+        RunFinishActions();
         if (++curToilIndex == toils.Count)
         {
             EndJobWith(JobCondition.Succeeded);
@@ -147,6 +147,9 @@ public abstract class JobDriver
         }
     }
 
+    // The current toil's finish actions; none once the last toil has been left.
+    void RunFinishActions() => toils.ElementAtOrDefault(curToilIndex)?.finishActions.ForEach(a => a());
+
     public void EndJobWith(JobCondition condition)
     {
         if (endedWith != JobCondition.None)
@@ -154,7 +157,7 @@ public abstract class JobDriver
             return;
         }
         endedWith = condition;
-        toils.ElementAtOrDefault(curToilIndex)?.finishActions.ForEach(a => a());
+        RunFinishActions();
         pawn.Map.reservations.RemoveAll(r => r.job == job);
         pawn.jobs.curDriver = null;
         if (condition == JobCondition.Succeeded && job.def.taleOnCompletion != null)
