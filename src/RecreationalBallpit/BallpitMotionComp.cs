@@ -246,8 +246,8 @@ public class BallpitMotionComp : ThingComp
                     }
 
                     //Friction from wind
-                    calcBall.xVel *= preBakedAppropriateTimeToWindReistanceScales[tickIteratingNow];
-                    calcBall.yVel *= preBakedAppropriateTimeToWindReistanceScales[tickIteratingNow];
+                    calcBall.xVel *= preBakedAppropriateTimeToWindResistanceScales[tickIteratingNow];
+                    calcBall.yVel *= preBakedAppropriateTimeToWindResistanceScales[tickIteratingNow];
 
                     //Movement
                     calcBall.position.x += calcBall.xVel * preBakedAppropriateTimeToSpeedScales[tickIteratingNow];
@@ -305,7 +305,7 @@ public class BallpitMotionComp : ThingComp
         }
     }
     public static float[] preBakedAppropriateTimeToSpeedScales = new float[25];
-    public static float[] preBakedAppropriateTimeToWindReistanceScales = new float[25];
+    public static float[] preBakedAppropriateTimeToWindResistanceScales = new float[25];
     public static float[] preBakedAppropriateTimeToCollisionForceScales = new float[25];
 
     public override void PostDeSpawn(Map map)

@@ -17,7 +17,7 @@ public class RecreationalBallpit : Mod
 
         // Populate preBaked modifier tables so I don't have to use roots every frame
         BallpitMotionComp.preBakedAppropriateTimeToSpeedScales[0] = 1f;
-        BallpitMotionComp.preBakedAppropriateTimeToWindReistanceScales[0] = BallpitMotionComp.windResistance;
+        BallpitMotionComp.preBakedAppropriateTimeToWindResistanceScales[0] = BallpitMotionComp.windResistance;
         BallpitMotionComp.preBakedAppropriateTimeToCollisionForceScales[0] = 1.5f;
 
         for (int x = 1, y = 0; x < 25; x++, y++)
@@ -26,13 +26,13 @@ public class RecreationalBallpit : Mod
             {
                 BallpitMotionComp.preBakedAppropriateTimeToCollisionForceScales[x] = BallpitMotionComp.preBakedAppropriateTimeToCollisionForceScales[y] + .3f;
                 BallpitMotionComp.preBakedAppropriateTimeToSpeedScales[x] = BallpitMotionComp.preBakedAppropriateTimeToSpeedScales[y] + .3f;
-                BallpitMotionComp.preBakedAppropriateTimeToWindReistanceScales[x] = BallpitMotionComp.preBakedAppropriateTimeToWindReistanceScales[y] * BallpitMotionComp.windResistance;
+                BallpitMotionComp.preBakedAppropriateTimeToWindResistanceScales[x] = BallpitMotionComp.preBakedAppropriateTimeToWindResistanceScales[y] * BallpitMotionComp.windResistance;
             }
             else
             {
                 BallpitMotionComp.preBakedAppropriateTimeToCollisionForceScales[x] = BallpitMotionComp.preBakedAppropriateTimeToCollisionForceScales[y] + .1f;
                 BallpitMotionComp.preBakedAppropriateTimeToSpeedScales[x] = BallpitMotionComp.preBakedAppropriateTimeToSpeedScales[y] + .1f;
-                BallpitMotionComp.preBakedAppropriateTimeToWindReistanceScales[x] = BallpitMotionComp.preBakedAppropriateTimeToWindReistanceScales[y] * BallpitMotionComp.windResistance;
+                BallpitMotionComp.preBakedAppropriateTimeToWindResistanceScales[x] = BallpitMotionComp.preBakedAppropriateTimeToWindResistanceScales[y] * BallpitMotionComp.windResistance;
             }
         }
 
