@@ -200,21 +200,21 @@ public class BallpitMotionComp : ThingComp
             {
                 if (currentPawn is not null)
                 {
-                    var drawPos = (currentPawn as Pawn).DrawPos;
-                    if (currentPawn.Spawned && (currentPawn as Pawn).DrawPos.x > this.leftBoundaryForPawns && (currentPawn as Pawn).DrawPos.x < this.rightBoundaryForPawns && (currentPawn as Pawn).DrawPos.z > this.bottomBoundaryForPawns && (currentPawn as Pawn).DrawPos.z < this.topBoundaryForPawns)
+                    var drawPos = currentPawn.DrawPos;
+                    if (currentPawn.Spawned && drawPos.x > this.leftBoundaryForPawns && drawPos.x < this.rightBoundaryForPawns && drawPos.z > this.bottomBoundaryForPawns && drawPos.z < this.topBoundaryForPawns)
                     {
                         for (int baseBall = 0; baseBall < this.maxBalls; baseBall++)
                         {
                             BallpitDynamicBallProperties calcBall = ballProperties[baseBall];
-                            this.tempSharedVarX = Mathf.Abs((currentPawn as Pawn).DrawPos.x - calcBall.position.x);
+                            this.tempSharedVarX = Mathf.Abs(drawPos.x - calcBall.position.x);
 
                             if (this.tempSharedVarX < this.pawnInBallpitSize)
                             {
-                                this.tempSharedVarY = Mathf.Abs((currentPawn as Pawn).DrawPos.z - calcBall.position.z);
+                                this.tempSharedVarY = Mathf.Abs(drawPos.z - calcBall.position.z);
 
                                 if (this.tempSharedVarY < this.pawnInBallpitSize)
                                 {
-                                    this.Collide(calcBall, (currentPawn as Pawn).DrawPos, this.pawnInBallpitSize, 130f);
+                                    this.Collide(calcBall, drawPos, this.pawnInBallpitSize, 130f);
                                 }
                             }
                         }
