@@ -148,21 +148,21 @@ public class BallpitMotionComp : ThingComp
             skippedAFrameAndBallsSpeedUpWithTime = skippedAFrame && RecBallpitSettings.ballsSpeedUpWithTime; //If we skipped a frame and we want speedup in the settings, enable that
 
             Vector3 mousePos = UI.MouseMapPosition();
-            bool mouseInMap = false;
+            bool mouseInBallpit = false;
             if (mousePos.x > leftBoundaryForMouse && mousePos.x < rightBoundaryForMouse && mousePos.z < topBoundaryForMouse && mousePos.z > bottomBoundaryForMouse)
             {
-                mouseInMap = true;
+                mouseInBallpit = true;
             }
-            for (int baseMeter = 0; baseMeter < this.maxBalls; baseMeter++)
+            for (int baseBall = 0; baseBall < this.maxBalls; baseBall++)
             {
-                BallpitDynamicBallProperties calcBall = ballProperties[baseMeter];
+                BallpitDynamicBallProperties calcBall = ballProperties[baseBall];
                 //Collisions
 
                 //With balls
 
-                for (int nextPos = baseMeter + 1; nextPos < this.maxBalls; nextPos++)
+                for (int nextBall = baseBall + 1; nextBall < this.maxBalls; nextBall++)
                 {
-                    BallpitDynamicBallProperties otherCalcBall = ballProperties[nextPos];
+                    BallpitDynamicBallProperties otherCalcBall = ballProperties[nextBall];
                     this.tempSharedVarX = Mathf.Abs(calcBall.position.x - otherCalcBall.position.x);
 
                     if (this.tempSharedVarX < separationDistance)
@@ -178,7 +178,7 @@ public class BallpitMotionComp : ThingComp
 
                 //With mouse
 
-                if (mouseInMap)
+                if (mouseInBallpit)
                 {
                     this.tempSharedVarX = Mathf.Abs(mousePos.x - calcBall.position.x);
 
@@ -295,7 +295,7 @@ public class BallpitMotionComp : ThingComp
                         calcBall.yVel *= .75f;
                     }
 
-                    //Movemen
+                    //Movement
                     calcBall.position.x += calcBall.xVel;
                     calcBall.position.z += calcBall.yVel;
                 }
