@@ -91,24 +91,24 @@ public class JobDriver_PlayBallpit : JobDriver
         {
             return;
         }
-        float num = Rand.Range(4f, 7.5f);
-        Vector3 vector = targetCell.ToVector3Shifted();
-        vector.y = thrower.DrawPos.y;
+        float speed = Rand.Range(4f, 7.5f);
+        Vector3 targetPosition = targetCell.ToVector3Shifted();
+        targetPosition.y = thrower.DrawPos.y;
         MoteThrown moteThrown = (MoteThrown)ThingMaker.MakeThing(mote);
         moteThrown.Scale = 1f;
         moteThrown.rotationRate = Rand.Range(-300, 300);
         moteThrown.exactPosition = thrower.DrawPos;
-        moteThrown.SetVelocity(Vector3Utility.AngleFlat(vector - moteThrown.exactPosition), num);
-        moteThrown.airTimeLeft = Mathf.RoundToInt(GenGeo.MagnitudeHorizontal(moteThrown.exactPosition - vector) / num);
+        moteThrown.SetVelocity(Vector3Utility.AngleFlat(targetPosition - moteThrown.exactPosition), speed);
+        moteThrown.airTimeLeft = Mathf.RoundToInt(GenGeo.MagnitudeHorizontal(moteThrown.exactPosition - targetPosition) / speed);
         GenSpawn.Spawn(moteThrown, thrower.Position, thrower.Map, WipeMode.Vanish);
     }
 
     public override object[] TaleParameters()
     {
-        return new object[2]
+        return new object[]
         {
             pawn,
-            base.TargetA.Thing.def
+            TargetA.Thing.def
         };
     }
 }
