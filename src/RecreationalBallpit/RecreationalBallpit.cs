@@ -36,12 +36,12 @@ public class RecreationalBallpit : Mod
             }
         }
 
-        for (int barsTall = 0; barsTall < BallpitMotionComp.hardCap + 1; barsTall++)
+        for (int ballCount = 0; ballCount < BallpitMotionComp.hardCap + 1; ballCount++)
         {
-            for (int i = 0; i < barsTall - 1; i++)
+            for (int i = 0; i < ballCount - 1; i++)
             {
                 int j = i + 1;
-                preBakedBallOnBallInteractionCPURequirementScores[barsTall] += barsTall - j;
+                preBakedBallOnBallInteractionCPURequirementScores[ballCount] += ballCount - j;
             }
         }
     }
@@ -49,8 +49,7 @@ public class RecreationalBallpit : Mod
     public static string GetCPURequirementScore(int ballAmount)
     {
         ballAmount = Math.Min(ballAmount, BallpitMotionComp.hardCap);
-        cpuReqScore = 0;
-        cpuReqScore += preBakedBallOnBallInteractionCPURequirementScores[ballAmount];
+        cpuReqScore = preBakedBallOnBallInteractionCPURequirementScores[ballAmount];
         //Interpolating and counting threesies in a textsies
         string cpuReqScoreFormatted = cpuReqScore.ToString();
         string cpuReqScoreFixed = "";
