@@ -56,8 +56,7 @@ public class BallpitMotionComp : ThingComp
         amountInstantiated = 0;
         ballProperties = new BallpitDynamicBallProperties[hardCap]; //Make suuure we can always accomodate max balls, just a tiny bit of overhead
         separationDistance = ballRadius * 2 + .0000005f; //.0000005 is to fix for rounding errors at the 3rd decimal where calculated distance was exactly equal to sep
-        CellRect cellRect = this.parent.OccupiedRect();
-        this.middle = cellRect.CenterCell;
+        this.middle = this.parent.OccupiedRect().CenterCell;
         topBoundary = middle.z + 2 - .283333f; //Boundaries are so balls dont enter the edges and come out god knows where
         bottomBoundary = middle.z - 1 + .566667f;
         leftBoundary = middle.x - 1 + .216667f;
